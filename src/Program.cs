@@ -60,8 +60,8 @@ namespace CyneRel
 
                 string dir = from;
                 // Per-machine is inferred from the path lying under either Program Files folder.
-                bool allUsers = dir.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), StringComparison.OrdinalIgnoreCase)
-                             || dir.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase);
+                bool allUsers = dir.StartsWith(Setup.ShellFolder(Environment.SpecialFolder.ProgramFiles), StringComparison.OrdinalIgnoreCase)
+                             || dir.StartsWith(Setup.ShellFolder(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase);
                 bool purge = Has(args, "/purge");
 
                 // Questions are asked before elevation. The elevated child gets /S and /purge, so

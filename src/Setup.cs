@@ -23,8 +23,19 @@ namespace CyneRel
         public static string DefaultDir(bool allUsers)
         {
             return allUsers
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ZalreTra PC")
+                ? Path.Combine(ShellFolder(Environment.SpecialFolder.ProgramFiles), "ZalreTra PC")
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\ZalreTra PC");
+        }
+
+        /// <summary>
+        /// The shell's folder. Where there is none ("" under Mono for Program Files, the Start menu
+        /// and the common desktop), windows\name in LocalApplicationData, so that paths stay
+        /// absolute and the per-machine folders stay apart from the per-user ones.
+        /// </summary>
+        public static string ShellFolder(Environment.SpecialFolder f)
+        {
+            string p = Environment.GetFolderPath(f);
+            return p.Length > 0 ? p : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "windows", f.ToString());
         }
 
         /// <summary>
@@ -79,13 +90,14 @@ namespace CyneRel
         }
 
         /// <summary>
-        /// Late-bound WScript.Shell COM, so no interop reference is needed. The folder is created
-        /// first because Save writes the .lnk into it.
+        /// Late-bound WScript.Shell COM, so no interop reference is needed; where the stand-in
+        /// class WScript.Shell is compiled in (off Windows) it is taken instead, and it is no COM
+        /// object to release. The folder is created first because Save writes the .lnk into it.
         /// </summary>
         static void Shortcut(string lnk, string target, string dir)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(lnk));
-            var t = Type.GetTypeFromProgID("WScript.Shell");
+            var t = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
             object shell = Activator.CreateInstance(t);
             object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
             var st = sc.GetType();
@@ -95,17 +107,20 @@ namespace CyneRel
             st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
             st.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "Nettoyage, protection et optimisation de Windows" });
             st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(shell))
+            {
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+            }
         }
 
         static string MenuLnk(bool allUsers)
         {
-            return Path.Combine(Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs), Info.Name + ".lnk");
+            return Path.Combine(ShellFolder(allUsers ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs), Info.Name + ".lnk");
         }
         static string DesktopLnk(bool allUsers)
         {
-            return Path.Combine(Environment.GetFolderPath(allUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory), Info.Name + ".lnk");
+            return Path.Combine(ShellFolder(allUsers ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory), Info.Name + ".lnk");
         }
 
         /// <summary>
