@@ -59,9 +59,12 @@ namespace CyneRel
                 }
 
                 string dir = from;
-                // Per-machine is inferred from the path lying under either Program Files folder.
+                // Per-machine is inferred from the path lying under either Program Files folder, or
+                // from the per-machine entry naming this folder, for a custom folder elsewhere.
+                bool machine; string location, version;
                 bool allUsers = dir.StartsWith(Setup.ShellFolder(Environment.SpecialFolder.ProgramFiles), StringComparison.OrdinalIgnoreCase)
-                             || dir.StartsWith(Setup.ShellFolder(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase);
+                             || dir.StartsWith(Setup.ShellFolder(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase)
+                             || (Setup.Existing(out machine, out location, out version) && machine && string.Equals(location, dir, StringComparison.OrdinalIgnoreCase));
                 bool purge = Has(args, "/purge");
 
                 // Questions are asked before elevation. The elevated child gets /S and /purge, so

@@ -10,7 +10,8 @@ namespace CyneRel
 {
     /// <summary>
     /// Runs the built installer as its users do, under Mono, with HOME (the per-user registry),
-    /// XDG_DATA_HOME (LocalApplicationData) and TMPDIR in a folder of the test's own.
+    /// MONO_REGISTRY_PATH (the per-machine one), XDG_DATA_HOME (LocalApplicationData) and TMPDIR
+    /// in a folder of the test's own.
     /// </summary>
     public class CommandLineTests : IDisposable
     {
@@ -28,6 +29,7 @@ namespace CyneRel
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Data;
             psi.EnvironmentVariables["TMPDIR"] = home;
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "machine");
             using (var p = Process.Start(psi))
             {
                 Assert.True(p.WaitForExit(60000));
@@ -72,6 +74,24 @@ namespace CyneRel
             Assert.False(File.Exists(uninst));
             Assert.False(Directory.Exists(Path.Combine(Data, "ZalreTra")));
             Assert.True(File.Exists(Path.Combine(dir, "mine.txt")));
+        }
+
+        /// <summary>As root, so per-machine without elevation, into a folder outside Program Files.</summary>
+        [Fact]
+        public void PerMachineInstallInCustomFolderUninstallsPerMachine()
+        {
+            string dir = Path.Combine(home, "Apps"), uninst = Path.Combine(dir, Info.Uninst);
+            string entry = Path.Combine(home, "machine/LocalMachine/software/microsoft/windows/currentversion/uninstall/zalretrapc/values.xml");
+            string menu = Path.Combine(Data, "windows", "CommonPrograms", Info.Name + ".lnk");
+            Assert.Equal(0, Run(typeof(Setup).Assembly.Location, "/S \"/D=" + dir + "\""));
+            Assert.True(File.Exists(entry) && File.Exists(menu));
+
+            Assert.Equal(0, Run(uninst, "/uninstall /S"));
+            for (int i = 0; i < 150 && (File.Exists(entry) || File.Exists(uninst)); i++)
+                Thread.Sleep(200);
+            Assert.False(File.Exists(entry));
+            Assert.False(File.Exists(menu));
+            Assert.False(Directory.Exists(dir));
         }
 
         [Fact]
