@@ -140,11 +140,11 @@ namespace CyneRel
                 src.CopyTo(dst);
 
             string self = Application.ExecutablePath;
-            string untInst = Path.Combine(dir, Info.Uninst);
+            string uninstaller = Path.Combine(dir, Info.Uninst);
             // When this is already the installed uninstall.exe, copying the file onto itself would
             // throw.
-            if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(untInst), StringComparison.OrdinalIgnoreCase))
-                File.Copy(self, untInst, true);
+            if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(uninstaller), StringComparison.OrdinalIgnoreCase))
+                File.Copy(self, uninstaller, true);
 
             log("Création des raccourcis…");
             Shortcut(MenuLnk(allUsers), exe, dir);
@@ -159,11 +159,11 @@ namespace CyneRel
                 k.SetValue("Publisher", Info.Publisher);
                 k.SetValue("DisplayIcon", exe + ",0");
                 k.SetValue("InstallLocation", dir);
-                k.SetValue("UninstallString", "\"" + untInst + "\" /uninstall");
-                k.SetValue("QuietUninstallString", "\"" + untInst + "\" /uninstall /S");
+                k.SetValue("UninstallString", "\"" + uninstaller + "\" /uninstall");
+                k.SetValue("QuietUninstallString", "\"" + uninstaller + "\" /uninstall /S");
                 k.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                 // Size in KB, e.g. 3 145 728 + 1 048 576 bytes gives 4096.
-                k.SetValue("EstimatedSize", (int)((new FileInfo(exe).Length + new FileInfo(untInst).Length) / 1024), RegistryValueKind.DWord);
+                k.SetValue("EstimatedSize", (int)((new FileInfo(exe).Length + new FileInfo(uninstaller).Length) / 1024), RegistryValueKind.DWord);
                 // Hides the Modify and Repair buttons in the installed-programs list.
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
