@@ -87,7 +87,7 @@ namespace CyneRel
             Assert.True(File.Exists(entry) && File.Exists(menu));
 
             Assert.Equal(0, Run(uninst, "/uninstall /S"));
-            for (int i = 0; i < 150 && (File.Exists(entry) || File.Exists(uninst)); i++)
+            for (int i = 0; i < 150 && (File.Exists(entry) || Directory.Exists(dir)); i++)
                 Thread.Sleep(200);
             Assert.False(File.Exists(entry));
             Assert.False(File.Exists(menu));
